@@ -1,0 +1,6 @@
+namespace DrariRel.ZennoNia.StandalonePC
+{
+    public abstract class StandalonePCPlatformSDK : PlatformSDK
+    {
+    }
+}
