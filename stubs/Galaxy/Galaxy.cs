@@ -195,7 +195,7 @@ namespace Galaxy.Api
 
     public interface IAuthListener
     {
-        enum FailureReason { FAILURE_REASON_UNDEFINED, FAILURE_REASON_GALAXY_NOT_INITIALIZED }
+        enum FailureReason { FAILURE_REASON_GALAXY_NOT_INITIALIZED }
 
         void OnAuthSuccess();
         void OnAuthFailure(FailureReason failureReason);

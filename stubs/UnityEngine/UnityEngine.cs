@@ -7,7 +7,6 @@ namespace UnityEngine
 {
     public class Object
     {
-        public string name { get; set; }
     }
 
     public class Component : Object
@@ -24,9 +23,7 @@ namespace UnityEngine
 
     public class GameObject : Object
     {
-        public GameObject(string name) {
-            this.name = name;
-        }
+        public GameObject(string name) { }
 
         public Component AddComponent(Type componentType) {
             return (Component)Activator.CreateInstance(componentType);

@@ -21,11 +21,7 @@ namespace DrariRel.ZennoNia.Internal
         }
 
         public AsyncRequest ContinueWith (Action<IAsyncRequest> action) {
-            if (IsCompleted) {
-                action(this);
-            } else {
-                continuation += action;
-            }
+            continuation += action;
             return this;
         }
 
@@ -97,7 +93,7 @@ namespace DrariRel.ZennoNia.Internal
 
         // one tick: starts waiting requests, updates started ones, drops completed ones
         public void Update () {
-            foreach (var request in requests.ToArray()) {
+            foreach (var request in requests) {
                 if (request.State == AsyncRequestState.Waiting) {
                     request.Start();
                 }
