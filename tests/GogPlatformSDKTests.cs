@@ -190,6 +190,13 @@ public class GogPlatformSDKTests : IDisposable
         scheduler.Update();
         Assert.Equal(AsyncRequestState.Failed, request.State);
 
+        // a continuation may schedule the next request on the same scheduler during the tick
+        var next = AsyncRequest.WaitUntil(() => true);
+        scheduler.Schedule(AsyncRequest.WaitUntil(() => true).ContinueWith(r => scheduler.Schedule(next)));
+        scheduler.Update();
+        scheduler.Update();
+        Assert.Equal(AsyncRequestState.Succeeded, next.State);
+
         // failed in its constructor: never started, so the DRM-free check does not replace the reason
         Start(clientID: "");
         AssertFailed("No valid achievement to check.", Complete(sdk.AreAchievementsUnlocked(new[] { Unknown })));

@@ -93,7 +93,7 @@ namespace DrariRel.ZennoNia.Internal
 
         // one tick: starts waiting requests, updates started ones, drops completed ones
         public void Update () {
-            foreach (var request in requests) {
+            foreach (var request in requests.ToArray()) {
                 if (request.State == AsyncRequestState.Waiting) {
                     request.Start();
                 }
