@@ -95,6 +95,14 @@ public class GogPlatformSDKTests : IDisposable
         Assert.Equal(Environment.UserName, sdk.User.DisplayName);
         Assert.NotEqual(0, sdk.User.UserID);
         Assert.Contains("[GOG] User stats retrieval successfull", log.ToString());
+
+        sdk.SignIn(SignInOptions.SilentSignIn);
+        Assert.True(sdk.IsUserSigningIn);
+
+        // no session in the DRM-free mode: the sign-in fails and leaves the user unauthenticated
+        Start(clientID: "");
+        AssertFailed("Galaxy Peer not initialized.", Complete(sdk.SignIn(SignInOptions.SilentSignIn)));
+        Assert.False(sdk.User.Authenticated);
     }
 
     [Fact]

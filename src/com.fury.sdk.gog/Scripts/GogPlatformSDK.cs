@@ -15,6 +15,7 @@ namespace DrariRel.ZennoNia.Gog
         private UserLeaderboardsRetrieveListener userLeaderboardRetrieveListener;
 
         private IAsyncRequest userSignInRequest;
+        private Exception userSignInError;
         private readonly GogUser user = new GogUser();
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
@@ -98,18 +99,21 @@ namespace DrariRel.ZennoNia.Gog
         private void OnAuthLost()
         {
             Debug.Log("[GOG] User sign-in failed: Authentication terminated unexpectedly");
-            user.Authenticated = true;
+            user.Authenticated = false;
+            userSignInError = new Exception("Authentication terminated unexpectedly");
         }
 
         private void OnAuthFailure(IAuthListener.FailureReason failureReason)
         {
             Debug.Log($"[GOG] User sign-in failed: {failureReason}");
-            user.Authenticated = true;
+            user.Authenticated = false;
+            userSignInError = new Exception($"User sign-in failed: {failureReason}");
         }
 
         private void OnAuthFailure(GalaxyInstance.Error error) {
             Debug.Log($"[GOG] User sign-in failed: {error}");
-            user.Authenticated = true;
+            user.Authenticated = false;
+            userSignInError = error;
         }
 
         private void OnAuthSuccess()
@@ -144,14 +148,15 @@ namespace DrariRel.ZennoNia.Gog
 
         public override bool IsUserSigningIn => userSignInRequest != null && (userSignInRequest.State & (AsyncRequestState.Waiting | AsyncRequestState.Started)) != 0;
         public override IAsyncRequest SignIn(SignInOptions options) {
-            if (userSignInRequest != null) {
+            if (IsUserSigningIn) {
                 // already awaiting user interaction to complete, return the same request
                 return userSignInRequest;
             }
 
-            userSignInRequest = AsyncRequest.WaitUntil(() => user.Authenticated)
+            userSignInError = null;
+            userSignInRequest = AsyncRequest.WaitUntil(() => userSignInError == null ? user.Authenticated : throw userSignInError)
                                             .ContinueWith(r => {
-                if (GalaxyInitialized) {
+                if (GalaxyInitialized && user.Authenticated) {
                     GalaxyInstance.Stats().RequestUserStatsAndAchievements();
                     GalaxyInstance.Stats().RequestLeaderboards();
                 }

@@ -16,6 +16,7 @@ namespace DrariRel.ZennoNia.Internal
         // seconds from the start until the request fails; 0 for none
         public float Timeout { get; set; }
 
+        // succeeds once the predicate holds; fails with what the predicate throws
         public static AsyncRequest WaitUntil (Func<bool> predicate) {
             return new WaitUntilRequest(predicate);
         }
@@ -76,8 +77,12 @@ namespace DrariRel.ZennoNia.Internal
             protected override void OnUpdate () {
                 base.OnUpdate();
 
-                if (!IsCompleted && predicate()) {
-                    Success();
+                try {
+                    if (!IsCompleted && predicate()) {
+                        Success();
+                    }
+                } catch (Exception error) {
+                    Fail(error);
                 }
             }
         }
