@@ -80,12 +80,12 @@ namespace DrariRel.ZennoNia.Gog
         private readonly GogPlatformSDK gog;
         private readonly System.Collections.Generic.IEnumerable<string> keys;
 
-        public GogAchievementUnlockedCheck(GogPlatformSDK gog, AchievementDatabase achievementDatabase, System.Collections.Generic.IEnumerable<AchievementID> keys) {
+        public GogAchievementUnlockedCheck(GogPlatformSDK gog, AchievementDatabase achievementDatabase, System.Collections.Generic.IEnumerable<AchievementID> achievements) {
             this.gog = gog;
             if (achievementDatabase == null) {
                 Fail("Achievement Database missing.");
             } else {
-                this.keys = keys.Select(x => achievementDatabase.GetGOGAchievementID(x))
+                this.keys = achievements.Select(x => achievementDatabase.GetGOGAchievementID(x))
                                 .Where(x => !string.IsNullOrEmpty(x))
                                 .ToArray();
             }
@@ -129,13 +129,13 @@ namespace DrariRel.ZennoNia.Gog
     {
         private readonly GogPlatformSDK gog;
         private readonly AchievementDatabase achievementDatabase;
-        private readonly AchievementID key;
+        private readonly AchievementID achievement;
         private readonly float progress;
 
-        public GogAchievementProgressRequest(GogPlatformSDK gog, AchievementDatabase achievementDatabase, AchievementID key, float progress) {
+        public GogAchievementProgressRequest(GogPlatformSDK gog, AchievementDatabase achievementDatabase, AchievementID achievement, float progress) {
             this.gog = gog;
             this.achievementDatabase = achievementDatabase;
-            this.key = key;
+            this.achievement = achievement;
             this.progress = Mathf.Clamp01(progress);
             Timeout = 10;
         }
@@ -163,13 +163,13 @@ namespace DrariRel.ZennoNia.Gog
                 return;
             }
 
-            var achievement = achievementDatabase.GetGOGAchievementID(key);
-            if (string.IsNullOrEmpty(achievement)) {
-                Fail(new Exception($"Achievement ({key}) not found in achievement database."));
+            var key = achievementDatabase.GetGOGAchievementID(achievement);
+            if (string.IsNullOrEmpty(key)) {
+                Fail(new Exception($"Achievement ({achievement}) not found in achievement database."));
                 return;
             }
 
-            GalaxyInstance.Stats().SetAchievement(achievement);
+            GalaxyInstance.Stats().SetAchievement(key);
             GalaxyInstance.Stats().StoreStatsAndAchievements();
 
             Success();
@@ -180,12 +180,12 @@ namespace DrariRel.ZennoNia.Gog
     {
         private readonly GogPlatformSDK gog;
         private readonly AchievementDatabase achievementDatabase;
-        private readonly AchievementID key;
+        private readonly AchievementID achievement;
 
-        public GogLockAchievementRequest(GogPlatformSDK gog, AchievementDatabase achievementDatabase, AchievementID key) {
+        public GogLockAchievementRequest(GogPlatformSDK gog, AchievementDatabase achievementDatabase, AchievementID achievement) {
             this.gog = gog;
             this.achievementDatabase = achievementDatabase;
-            this.key = key;
+            this.achievement = achievement;
             Timeout = 10;
         }
 
@@ -207,13 +207,13 @@ namespace DrariRel.ZennoNia.Gog
                 return;
             }
 
-            var achievement = achievementDatabase.GetGOGAchievementID(key);
-            if (string.IsNullOrEmpty(achievement)) {
-                Fail(new Exception($"Achievement ({key}) not found in achievement database."));
+            var key = achievementDatabase.GetGOGAchievementID(achievement);
+            if (string.IsNullOrEmpty(key)) {
+                Fail(new Exception($"Achievement ({achievement}) not found in achievement database."));
                 return;
             }
 
-            GalaxyInstance.Stats().ClearAchievement(achievement);
+            GalaxyInstance.Stats().ClearAchievement(key);
             GalaxyInstance.Stats().StoreStatsAndAchievements();
 
             Success();
